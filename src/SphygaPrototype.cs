@@ -100,6 +100,10 @@ public static partial class SphygaReleaseBiofabrication {
     }
   }
 
+  public static double angularVelocity(double vel) {
+    return vel * 30600.0;
+  }
+
   public static void MoveMM(double dist, double vel) {
     double v = angularVelocity(vel);
     bool canMove;
