@@ -1,0 +1,10 @@
+SphygaReleaseBiofabrication.StepperConnect();
+SphygaReleaseBiofabrication.SetDefaultParameters();
+SphygaReleaseBiofabrication.StepperEnable();
+SphygaReleaseBiofabrication.MoveMM(0.5, 0.1);
+System.Threading.Thread.Sleep(1000);
+long target = SphygaReleaseBiofabrication.controls.TargetPosition;
+SphygaReleaseBiofabrication.StepperStop();
+System.Console.WriteLine("stopped at {0} of target {1}", SphygaReleaseBiofabrication.controls.CurrentPosition, target);
+SphygaReleaseBiofabrication.StepperDisable();
+SphygaReleaseBiofabrication.SystemDisconnect();
