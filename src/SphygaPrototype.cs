@@ -31,9 +31,7 @@ public static partial class SphygaReleaseBiofabrication {
   }
 
   public static void StepperConnect() {
-    System.Type motorType = motor.GetType();
-    System.Reflection.MethodInfo method = motorType.GetMethod("open", System.Type.EmptyTypes);
-    System.Object obj = method.Invoke(motor, null);
+    motor.open();
     motor.waitForAttachment(5000);
     controls = motor.steppers[0];
     startingPosition = controls.CurrentPosition;
