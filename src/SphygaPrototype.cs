@@ -108,16 +108,14 @@ public static partial class SphygaReleaseBiofabrication {
     if (stepperPiston.stEnabled) canMove = (v < 6.1E+3);
     else canMove = false;
     if (canMove) {
-      double d1 = dist;
-      StepperMoveInc((long)(d1 * 30600.0), v);
-      PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, new PrintfFormat<FSharpFunc<System.Int64,Microsoft.FSharp.Core.Unit>,System.IO.TextWriter,Microsoft.FSharp.Core.Unit,Microsoft.FSharp.Core.Unit,System.Int64>("#steps moved: %i")).Invoke((long)((double)dist * 30600.0));
+      StepperMoveInc((long)(dist * 30600.0), v);
+      PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, new PrintfFormat<FSharpFunc<System.Int64,Microsoft.FSharp.Core.Unit>,System.IO.TextWriter,Microsoft.FSharp.Core.Unit,Microsoft.FSharp.Core.Unit,System.Int64>("#steps moved: %i")).Invoke((long)(dist * 30600.0));
     } else StepperStop();
   }
 
   public static void MoveSpHyGaLinear(double dist) {
     if (stepperPiston.stEnabled) {
-      double d1 = dist;
-      StepperMoveInc((long)(d1 * 30600.0), 4500.0);
+      StepperMoveInc((long)(dist * 30600.0), 4500.0);
     } else StepperStop();
   }
 
